@@ -513,6 +513,7 @@ namespace CalsaNia
                 // uses the same settings.
                 string engineMode = cmbEngine.SelectedItem?.ToString() ?? "";
                 string qualityOption = cmbQuality.SelectedItem?.ToString() ?? "";
+                var usedOutputPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 for (int i = 0; i < totalCount; i++)
                 {
@@ -521,10 +522,13 @@ namespace CalsaNia
                     // in the same order.
                     string inputPath = pendingPdfFiles[i];
                     string fileName = Path.GetFileName(inputPath);
-                    // Output names come from the file name alone, so two inputs with the same name
-                    // from different folders map to one output path and the later one overwrites
-                    // the earlier.
+                    // Output names come from the file name; a name already taken in this batch
+                    // (same name, other folder) gets a number, so no output overwrites another.
                     string outputPath = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(inputPath) + "_compressed.pdf");
+                    for (int n = 2; !usedOutputPaths.Add(outputPath); n++)
+                    {
+                        outputPath = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(inputPath) + $"_compressed_{n}.pdf");
+                    }
 
                     UpdateStatus($"正在压缩 ({i + 1}/{totalCount}): {fileName}", Color.DarkBlue, (int)((double)i / totalCount * 100));
                     lstFiles.Items[i].SubItems[2].Text = "压缩中...";
@@ -590,7 +594,7 @@ namespace CalsaNia
             }
             else if (engineMode.Contains("Acrobat"))
             {
-                return (CompressWithAcrobatPro(inputPath, outputPath, qualityOption), "Acrobat Pro");
+                return (new PdfCompressService().CompressWithAcrobatPro(inputPath, outputPath), "Acrobat Pro");
             }
             else
             {
@@ -611,7 +615,7 @@ namespace CalsaNia
                 }
                 if (isAcrobatAvailable)
                 {
-                    bool success = CompressWithAcrobatPro(inputPath, outputPath, qualityOption);
+                    bool success = new PdfCompressService().CompressWithAcrobatPro(inputPath, outputPath);
                     if (success) return (true, "Acrobat Pro");
                 }
                 return (false, "压缩失败");
@@ -626,8 +630,8 @@ namespace CalsaNia
             int dpi = 150;
 
             // The second text in each test matches the Auto-mode quality labels, which carry no
-            // "/screen" or "/printer" tag of their own; anything unmatched, including the prepress
-            // entry, keeps the /ebook and 150 DPI defaults.
+            // "/screen" or "/printer" tag of their own; anything unmatched keeps the /ebook and
+            // 150 DPI defaults.
             if (qualityOption.Contains("/screen") || qualityOption.Contains("极限压缩"))
             {
                 pdfSetting = "/screen";
@@ -636,6 +640,11 @@ namespace CalsaNia
             else if (qualityOption.Contains("/printer") || qualityOption.Contains("高清画质"))
             {
                 pdfSetting = "/printer";
+                dpi = 300;
+            }
+            else if (qualityOption.Contains("/prepress"))
+            {
+                pdfSetting = "/prepress";
                 dpi = 300;
             }
 
@@ -705,10 +714,7 @@ namespace CalsaNia
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = exePath;
-                foreach (string argument in arguments)
-                {
-                    startInfo.ArgumentList.Add(argument);
-                }
+                startInfo.Arguments = string.Join(" ", arguments.Select(argument => "\"" + argument + "\""));
                 startInfo.UseShellExecute = false;
                 startInfo.CreateNoWindow = true;
                 startInfo.RedirectStandardError = true;

@@ -87,13 +87,12 @@ namespace CalsaNia
                     // lets logging resume without a restart.
                     EnsureDirectoryExists();
 
-                    // The date is read separately for the file name and the header, so an entry
-                    // written at midnight can land in one day's file with the next day's
-                    // timestamp.
-                    string fileName = $"Compress_{DateTime.Now:yyyyMMdd}.log";
+                    // The time is read once, so the file name and the header always agree.
+                    DateTime now = DateTime.Now;
+                    string fileName = $"Compress_{now:yyyyMMdd}.log";
                     string filePath = Path.Combine(LogDirectory, fileName);
                     
-                    string header = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] [{module}] ";
+                    string header = $"[{now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] [{module}] ";
                     string formattedContext = header + content + Environment.NewLine;
 
                     // 使用 File.AppendAllText 避免文件被长期锁定占用
