@@ -332,7 +332,14 @@ namespace CalsaNia
                         return matches[0];
                     }
                 }
-                // When no Tools folder match exists, a copy placed directly beside the program is
+                // The tools extracted from the program's resources at startup come next; their names
+                // keep the resource's folder as a prefix, e.g. "qpdf.qpdf.exe".
+                if (Directory.Exists(tempToolsDir))
+                {
+                    string[] extracted = Directory.GetFiles(tempToolsDir, "*" + exeName);
+                    if (extracted.Length > 0) return extracted[0];
+                }
+                // When neither folder holds a match, a copy placed directly beside the program is
                 // used instead.
                 string localPath = Path.Combine(baseDir, exeName);
                 if (File.Exists(localPath))
@@ -495,9 +502,17 @@ namespace CalsaNia
             string outputFolder = txtOutputPath.Text.Trim();
             if (string.IsNullOrEmpty(outputFolder)) return;
 
-            if (!Directory.Exists(outputFolder))
+            try
             {
-                Directory.CreateDirectory(outputFolder);
+                if (!Directory.Exists(outputFolder))
+                {
+                    Directory.CreateDirectory(outputFolder);
+                }
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus("异常错误: " + ex.Message, Color.Red, 0);
+                return;
             }
 
             // Controls stay disabled for the whole batch so the list, engine and quality cannot
@@ -699,8 +714,9 @@ namespace CalsaNia
                 if (pdDoc != null && pdDoc.Open(inputPath))
                 {
                     dynamic jsObject = pdDoc.GetJSObject();
-                    jsObject.saveAs(outputPath, "com.adobe.acrobat.pdf");
-                    pdDoc.Close();
+                    File.Delete(outputPath);
+                    try { jsObject.saveAs(outputPath, "com.adobe.acrobat.pdf"); }
+                    finally { pdDoc.Close(); }
                     return File.Exists(outputPath);
                 }
             }
@@ -722,8 +738,10 @@ namespace CalsaNia
                 using (Process? process = Process.Start(startInfo))
                 {
                     if (process == null) return false;
-                    // Waits with no timeout, so a tool that never exits holds this worker thread
-                    // and the batch.
+                    // Standard error is drained first, so a tool with many warnings cannot block on
+                    // a full pipe; the wait has no timeout, so a tool that never exits holds this
+                    // worker thread and the batch.
+                    process.StandardError.ReadToEnd();
                     process.WaitForExit();
                     // Exit code 3 is accepted because qpdf uses it for a run that finished with
                     // warnings and still wrote the output; only 0 and 3 count as success, for any

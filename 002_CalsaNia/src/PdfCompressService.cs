@@ -45,11 +45,13 @@ namespace CalsaNia
                     if (jsObj != null)
                     {
                         // 通过 saveAs 方法将文档写入目标输出路径
-                        jsObj.saveAs(outputPath, "com.adobe.acrobat.pdf");
-                        pdfDoc.Close();
+                        File.Delete(outputPath);
+                        try { jsObj.saveAs(outputPath, "com.adobe.acrobat.pdf"); }
+                        finally { pdfDoc.Close(); }
 
                         // saveAs can return without an exception even when nothing was written, so
-                        // the output file's presence decides the result.
+                        // the output file's presence decides the result; a file left by an earlier
+                        // run was deleted before the save.
                         bool success = File.Exists(outputPath);
                         if (success) CompressLogger.LogInfo("AcrobatPro", "Acrobat COM 处理成功，已生成文件: " + outputPath);
                         else CompressLogger.LogError("AcrobatPro", "Acrobat COM 未抛出异常，但目标文件未成功生成", null);

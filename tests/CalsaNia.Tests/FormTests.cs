@@ -31,7 +31,6 @@ namespace CalsaNia.Tests
         // A one-page PDF (72 pt square) drawing a 600 x 600 uncompressed RGB gradient (600 DPI), or only a line of text.
         static string WritePdf(string path, bool image = true)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
             int size = image ? 600 : 1;
             var pixels = new byte[size * size * 3];
             for (int i = 0; i < pixels.Length; i++) pixels[i] = (byte)(i % 3 == 0 ? i / 3 % size : i % 3 == 1 ? i / 3 / size : 128);
@@ -45,6 +44,12 @@ namespace CalsaNia.Tests
                 Stream("", Ascii(content)),
                 Ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>")
             };
+            return WritePdf(path, objects);
+        }
+
+        static string WritePdf(string path, List<byte[]> objects)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var file = new MemoryStream())
             {
                 var offsets = new List<long>();
@@ -98,6 +103,19 @@ namespace CalsaNia.Tests
             {
                 Assert.StartsWith("已就绪引擎: [ Ghostscript | qpdf ]", Get<Label>(form, "lblStatus").Text);
             }
+            // Without a Tools folder, the tools extracted to the temp folder at startup are used.
+            string tools = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tools"), extracted = Path.Combine(Path.GetTempPath(), "CalsaNia_Tools");
+            Directory.Move(tools, tools + ".off");
+            try
+            {
+                Directory.CreateDirectory(extracted);
+                foreach (string tool in Directory.GetFiles(tools + ".off")) File.Copy(tool, Path.Combine(extracted, Path.GetFileName(tool)), true);
+                using (var form = new MainForm())
+                {
+                    Assert.StartsWith("已就绪引擎: [ Ghostscript | qpdf ]", Get<Label>(form, "lblStatus").Text);
+                }
+            }
+            finally { Directory.Move(tools + ".off", tools); }
         }
 
         [Fact]
@@ -199,7 +217,7 @@ namespace CalsaNia.Tests
         }
 
         [Fact]
-        public void DamagedPdfFails()
+        public void DamagedPdfFails_ARepairableOneWithManyWarningsIsCompressed()
         {
             string input = Path.Combine(NewFolder(), "broken.pdf");
             File.WriteAllText(input, "%PDF-1.4 this is no PDF");
@@ -207,6 +225,14 @@ namespace CalsaNia.Tests
             {
                 Assert.Equal("压缩失败", Row(form, 0, 2));
                 Assert.Equal("全部处理完成！成功处理: 0/1 个文件", Get<Label>(form, "lblStatus").Text);
+            }
+            // 1000 content streams with a wrong /Length: qpdf recovers each and writes hundreds of KB of warnings.
+            var objects = new List<byte[]> { Ascii("<< /Type /Catalog /Pages 2 0 R >>"), Ascii("<< /Type /Pages /Kids [3 0 R] /Count 1 >>"),
+                Ascii("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 72 72] /Contents [" + string.Concat(Enumerable.Range(4, 1000).Select(n => $"{n} 0 R ")) + "] >>") };
+            objects.AddRange(Enumerable.Repeat(Ascii("<< /Length 1 >>\nstream\n0 0 m 72 72 l S\nendstream"), 1000));
+            using (var form = Batch(Qpdf, 0, WritePdf(Path.Combine(NewFolder(), "warnings.pdf"), objects)))
+            {
+                Assert.Equal("全部处理完成！成功处理: 1/1 个文件", Get<Label>(form, "lblStatus").Text);
             }
         }
 
