@@ -93,10 +93,10 @@ namespace CalsaNia
                     string filePath = Path.Combine(LogDirectory, fileName);
                     
                     string header = $"[{now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] [{module}] ";
-                    string formattedContext = header + content + Environment.NewLine;
+                    string logLine = header + content + Environment.NewLine;
 
                     // 使用 File.AppendAllText 避免文件被长期锁定占用
-                    File.AppendAllText(filePath, formattedContext, Encoding.UTF8);
+                    File.AppendAllText(filePath, logLine, Encoding.UTF8);
                 }
                 catch
                 {

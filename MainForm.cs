@@ -561,11 +561,11 @@ namespace CalsaNia
 
                     if (isSuccess && File.Exists(outputPath))
                     {
-                        FileInfo inputSize = new FileInfo(inputPath);
-                        FileInfo outputSize = new FileInfo(outputPath);
+                        FileInfo inputInfo = new FileInfo(inputPath);
+                        FileInfo outputInfo = new FileInfo(outputPath);
 
                         // 健全性防护：如果体积变大了，直接复制原始文件，保证绝不“越压越大”
-                        if (outputSize.Length >= inputSize.Length)
+                        if (outputInfo.Length >= inputInfo.Length)
                         {
                             File.Copy(inputPath, outputPath, true);
                             lstFiles.Items[i].SubItems[2].Text = "原文件已最优 (未变大)";
@@ -574,8 +574,8 @@ namespace CalsaNia
                         {
                             // Percentage saved relative to the input, e.g. 4,000,000 bytes shrunk
                             // to 1,000,000 gives (1 - 0.25) * 100 = 75.0.
-                            double ratio = (1.0 - (double)outputSize.Length / inputSize.Length) * 100.0;
-                            lstFiles.Items[i].SubItems[2].Text = $"缩小 -{ratio:F1}% ({GetFileSizeString(outputSize.Length)})";
+                            double ratio = (1.0 - (double)outputInfo.Length / inputInfo.Length) * 100.0;
+                            lstFiles.Items[i].SubItems[2].Text = $"缩小 -{ratio:F1}% ({GetFileSizeString(outputInfo.Length)})";
                         }
                         successCount++;
                     }

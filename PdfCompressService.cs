@@ -15,12 +15,12 @@ namespace CalsaNia
             try
             {
                 // 检查系统中是否安装了 Acrobat Pro (AcroExch.App 和 AcroExch.PDDoc 是官方注册的两个核心 COM 组件 ProgID)
-                Type acrobatType = Type.GetTypeFromProgID("AcroExch.PDDoc");
+                Type pdDocType = Type.GetTypeFromProgID("AcroExch.PDDoc");
                 Type appType = Type.GetTypeFromProgID("AcroExch.App");
 
                 // Type.GetTypeFromProgID returns null for an unregistered ProgID, so both must be
                 // present before any instance is created.
-                if (acrobatType == null || appType == null)
+                if (pdDocType == null || appType == null)
                 {
                     CompressLogger.LogError("AcrobatPro", "未检测到已安装的 Acrobat Pro COM 注册组件 (AcroExch.PDDoc)", null);
                     return false;
@@ -28,7 +28,7 @@ namespace CalsaNia
 
                 // 创建 COM 实例
                 dynamic app = Activator.CreateInstance(appType);
-                dynamic pdfDoc = Activator.CreateInstance(acrobatType);
+                dynamic pdfDoc = Activator.CreateInstance(pdDocType);
 
                 if (pdfDoc == null)
                 {
