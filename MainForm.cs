@@ -550,13 +550,11 @@ namespace CalsaNia
 
                     // Compression runs off the UI thread; the list view updates after the await
                     // run back on the UI thread through the captured synchronization context.
-                    var result = await Task.Run(() =>
+                    var (isSuccess, usedEngine) = await Task.Run(() =>
                     {
                         return DispatchCompression(inputPath, outputPath, engineMode, qualityOption);
                     });
 
-                    bool isSuccess = result.Item1;
-                    string usedEngine = result.Item2;
                     lstFiles.Items[i].SubItems[1].Text = usedEngine;
 
                     if (isSuccess && File.Exists(outputPath))
