@@ -502,19 +502,6 @@ namespace CalsaNia
             string outputFolder = txtOutputPath.Text.Trim();
             if (string.IsNullOrEmpty(outputFolder)) return;
 
-            try
-            {
-                if (!Directory.Exists(outputFolder))
-                {
-                    Directory.CreateDirectory(outputFolder);
-                }
-            }
-            catch (Exception ex)
-            {
-                UpdateStatus("异常错误: " + ex.Message, Color.Red, 0);
-                return;
-            }
-
             // Controls stay disabled for the whole batch so the list, engine and quality cannot
             // change while the loop reads them; the finally block re-enables them even after an
             // exception.
@@ -522,6 +509,11 @@ namespace CalsaNia
 
             try
             {
+                if (!Directory.Exists(outputFolder))
+                {
+                    Directory.CreateDirectory(outputFolder);
+                }
+
                 int totalCount = pendingPdfFiles.Count;
                 int successCount = 0;
                 // Engine and quality are read once before the loop, so every file in the batch
